@@ -20,7 +20,7 @@ namespace Quatezo.Emulator
     public class WebServerComponent : ComponentModel.Component
     {
         readonly List<Task> _activeClients = new List<Task>();
-        readonly X509Certificate2 _certificate = new X509Certificate2();
+        readonly X509Certificate2 _certificate;
         /// <summary>
         /// Captured at construction; connection counts are posted to this context.
         /// </summary>
@@ -42,7 +42,7 @@ namespace Quatezo.Emulator
             HttpsPort = 443;
 
             // One certificate, loaded at construction, serves every HTTPS handshake.
-            _certificate.Import(Properties.Resources.SslCertificate);
+            _certificate = new X509Certificate2(Properties.Resources.SslCertificate);
         }
 
         protected override void Dispose(bool disposing)

@@ -12,10 +12,10 @@ namespace Quatezo.Emulator.ApiCommands
     {
         private readonly bool _isIE;
 
-        public StreamEventSourceCommand(EmulatedSystem system, ArmadaDatabase database, LogDatabase logDatabase, bool isIE)
+        public StreamEventSourceCommand(EmulatedSystem system, ArmadaDatabase database, LogDatabase logDatabase, bool comet)
             : base(system, database, logDatabase)
         {
-            this._isIE = isIE;
+            this._isIE = comet;
         }
 
         public override void Dispatch(HttpServerRequest request)
