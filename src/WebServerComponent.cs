@@ -111,7 +111,7 @@ namespace Quatezo.Emulator
                 using (cancellationToken.Register(
                     () => clientSocket.Dispose()))
                 {
-                    Stream stream = new NetworkStream(clientSocket);
+                    Stream stream = new NetworkStream(clientSocket, ownsSocket: true);
 
                     if (ssl)
                     {

@@ -4,7 +4,8 @@
  * summary record), the way A2LTranslator expects. Every block that cannot be
  * read is skipped and reported as one line in the log file.
  *
- * Build: gcc -shared -fPIC -O2 -o a2limport.so stubs/native/a2limport.c -lcjson
+ * Build: gcc -shared -fPIC -O2 -o liba2limport.so stubs/native/a2limport.c -lcjson
+ * (Mono resolves DllImport("a2limport.dll") to liba2limport.so, not a2limport.so.)
  */
 #define _POSIX_C_SOURCE 200809L
 #include <cjson/cJSON.h>

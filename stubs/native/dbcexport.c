@@ -197,8 +197,8 @@ static char *export_records(int std_name, const char *in_name, const char *out_n
     FILE *in = fopen(in_name, "r");
 
     if (!in) {
-        remove(out_name);
         text_add(&res, "cannot open %s: %s", in_name, strerror(errno));
+        remove(out_name);
         last_error_count = 0;
         return text_take(&res);
     }
