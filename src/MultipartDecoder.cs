@@ -18,8 +18,8 @@ namespace Quatezo.Emulator
                 // Skips "--", boundary and CRLF: boundary "xyz" puts the part at byte 2 + 3 + 2 =
                 // 7.
                 var partBegin = boundary.Length + 4;
-                // The CRLF before the next delimiter stays in the body.
-                var partEnd = Find(content, partBegin, "--" + boundary);
+                // The CRLF before the next delimiter belongs to the delimiter, not to the body.
+                var partEnd = Find(content, partBegin, "--" + boundary) - 2;
                 var part = Substring(content, partBegin, partEnd - partBegin);
 
                 var headers = new HttpHeaders();

@@ -32,7 +32,6 @@ namespace Quatezo.Emulator.Tests
         {
             // Mono takes ApplicationData from XDG_CONFIG_HOME.
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", AppData);
-            ServicePointManager.ServerCertificateValidationCallback = (sender, certificate, chain, errors) => true;
         }
 
         readonly SemaphoreSlim _startRequested = new SemaphoreSlim(0);
@@ -80,7 +79,11 @@ namespace Quatezo.Emulator.Tests
         public void Start()
         {
             // A new client, so no connection to an earlier run is reused.
-            _client = new HttpClient { Timeout = TimeSpan.FromSeconds(60) };
+            // The program's certificate is self-signed.
+            _client = new HttpClient(new HttpClientHandler { ServerCertificateCustomValidationCallback = (request, certificate, chain, errors) => true })
+            {
+                Timeout = TimeSpan.FromSeconds(60)
+            };
             _shown.Reset();
             _closed.Reset();
             _running = true;
