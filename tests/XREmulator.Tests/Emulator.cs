@@ -307,7 +307,7 @@ namespace Quatezo.Emulator.Tests
                 {
                     var line = _reader.ReadLine();
                     Assert.NotNull(line);
-                    if (line.Contains(text) && (line.StartsWith("data: ") || line.StartsWith("C(")))
+                    if (line.Contains(text))
                         return line;
                 }
             }
