@@ -57,8 +57,12 @@ namespace Quatezo.Emulator
                 if (!IsEdaqLayer)
                     return "";
 
-                return string.Format("Slot {0}, analog outputs {1}, banked excitation {2}, thermocouple type {3}",
-                    Slot, HasAnalogOutputs ? "yes" : "no", HasBankedExcitation ? "yes" : "no", ThermocoupleType);
+                var text = string.Format("Slot {0}, thermocouple type {1}", Slot, ThermocoupleType);
+                if (HasAnalogOutputs)
+                    text += ", analog outputs";
+                if (HasBankedExcitation)
+                    text += ", banked excitation";
+                return text;
             }
         }
 
