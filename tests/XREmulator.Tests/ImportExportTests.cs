@@ -70,6 +70,8 @@ namespace Quatezo.Emulator.Tests
 
             using (var events = _emulator.OpenEvents())
             {
+                // The stream subscribes to later events only once it has sent the opening ones.
+                events.Next("#device_add");
                 var response = _emulator.Send(HttpMethod.Get, "/api/system/export_dbc?id=" + import["setup_id"] + "&file_name=car2.dbc");
                 Assert.Equal("car2.dbc", response.Content.Headers.ContentDisposition.FileName.Trim('"'));
                 Assert.Contains("\"title\":\"DBC Export Successful\"", events.Next("#sys_notify"));

@@ -22,6 +22,8 @@ namespace Quatezo.Emulator.Tests
         {
             using (var events = _emulator.OpenEvents())
             {
+                // The stream subscribes to later events only once it has sent the opening ones.
+                events.Next("#device_add");
                 Assert.True((bool)Call(HttpMethod.Put, "prefs", "{\"title\":\"Preferences\"}")["ok"]);
                 Assert.Contains("\"db\":\"prefs\"", events.Next("#tracked_db_create"));
 
