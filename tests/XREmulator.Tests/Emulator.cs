@@ -53,7 +53,8 @@ namespace Quatezo.Emulator.Tests
 
         public static string SettingsFolder => Path.Combine(AppData, "SELDAVIK", "XR Emulator", Flavor.PrettyName);
 
-        public JObject Settings => JObject.Parse(File.ReadAllText(Path.Combine(SettingsFolder, "settings.json")));
+        // The program writes settings.json on its window thread, so reading it there never sees it half written.
+        public JObject Settings => Ui(() => JObject.Parse(File.ReadAllText(Path.Combine(SettingsFolder, "settings.json"))));
 
         public MainForm Form { get; private set; }
 
@@ -134,7 +135,12 @@ namespace Quatezo.Emulator.Tests
         public void Stop()
         {
             if (!_closed.IsSet)
+            {
+                // Mono ends a dialog's modal loop some messages after the dialog has closed, and
+                // a Close sent to the window before then is lost; the loop's end enables the window.
+                WaitFor(() => Ui(() => Form.Enabled), "a dialog still holds the window");
                 Form.BeginInvoke(new Action(Form.Close));
+            }
             WaitForExit();
         }
 
