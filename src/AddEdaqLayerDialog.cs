@@ -116,6 +116,7 @@ namespace Quatezo.Emulator
             // _brgRadio
             // 
             _brgRadio.AutoSize = true;
+            _brgRadio.Checked = true;
             _brgRadio.Font = new System.Drawing.Font("Microsoft Sans Serif", 7.8F, System.Drawing.FontStyle.Bold, System.Drawing.GraphicsUnit.Point, (byte) 0);
             _brgRadio.Image = Quatezo.Emulator.Properties.Resources.brg_80x11;
             _brgRadio.Location = new System.Drawing.Point(15, 15);

@@ -133,9 +133,11 @@ namespace Quatezo.Emulator
                         path = path.Substring(1);
                     }
 
-                    var fullPath = Path.Combine(_staticResourcePath, path);
+                    // Only files inside the static resource folder are served: ".." segments or a
+                    // rooted path that lead out of it answer as missing.
+                    var fullPath = Path.GetFullPath(Path.Combine(_staticResourcePath, path));
 
-                    if (File.Exists(fullPath))
+                    if (fullPath.StartsWith(Path.GetFullPath(_staticResourcePath) + Path.DirectorySeparatorChar) && File.Exists(fullPath))
                     {
                         using (var stream = new FileStream(fullPath, FileMode.Open, FileAccess.Read))
                         {

@@ -45,14 +45,19 @@ namespace Quatezo.Emulator
             }
         }
 
-        public void Transaction(Action action)
+        public void Transaction(Func<bool> action)
         {
             lock (_lock)
             {
                 // The lock is held for the whole action. Monitor locks are reentrant, so SqlExec
-                // and Reset can be called from inside it on the same thread while other threads
-                // wait.
-                action();               
+                // can be called from inside it on the same thread while other threads wait. The
+                // changes are kept only when the action returns true; otherwise, or when it
+                // throws, they are rolled back.
+                using (SQLiteTransaction transaction = _db.BeginTransaction())
+                {
+                    if (action())
+                        transaction.Commit();
+                }
             }
         }
 
@@ -100,8 +105,9 @@ namespace Quatezo.Emulator
                         cmd.Parameters.Add(new SQLiteParameter("@" + _letters[x].ToString(), args[x]));
                     }
 
-                    // Execute and convert to a JSON response
-                    SQLiteDataReader reader = cmd.ExecuteReader();
+                    // Execute and convert to a JSON response; the reader is disposed on return, so
+                    // no statement stays open on the file
+                    using SQLiteDataReader reader = cmd.ExecuteReader();
                     JArray resp = new JArray();
 
                     // Get Columns

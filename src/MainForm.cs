@@ -356,9 +356,8 @@ namespace Quatezo.Emulator
                     _webServer.Stop();
                     _webServer.HttpPort = dlg.HttpPort;
                     _webServer.HttpsPort = dlg.HttpsPort;
-                    // The comparison is case-sensitive against the stored lower-case serial.
-                    // Typing the same serial in upper case still lands here and shows the warning
-                    // again.
+                    // The dialog returns the serial lower-cased, as it is stored, so the same
+                    // serial typed in upper case is no change.
                     if (_system.RootDevice.SerialNumber != dlg.SerialNumber) {
                         _system.RootDevice.SerialNumber = dlg.SerialNumber.ToLowerInvariant();
                         _system.RootDevice.Name = Flavor.InternalName + "-" + dlg.SerialNumber.ToLowerInvariant();
@@ -414,12 +413,13 @@ namespace Quatezo.Emulator
         {
             // Get web site root
             var webRootPath = FindWebRootPath();
-            // Close() inside Load does not stop this method, so the code below still runs with a
-            // null web root path.
+            // Close() inside Load does not stop this method, so it returns: nothing is started
+            // without the web root.
             if (webRootPath == null)
             {
                 MessageBox.Show(this, "The static XR web resource files could not be found. These files are part of the XR Emulator software installation. The installation may be corrupt. Please reinstall the software and try again.", "Error Loading Web Resources", MessageBoxButtons.OK, MessageBoxIcon.Error);
                 Close();
+                return;
             }
 
             // Create a new emulated system

@@ -7,7 +7,7 @@ namespace Quatezo.Emulator
     {
         /// <summary>
         /// Returns at most one part, and only when content begins exactly with the opening
-        /// delimiter; otherwise an empty array.
+        /// delimiter and a later delimiter ends the part; otherwise an empty array.
         /// </summary>
         public static System.Tuple<HttpHeaders, byte[]>[] Decode(byte[] content, string boundary)
         {
@@ -20,6 +20,8 @@ namespace Quatezo.Emulator
                 var partBegin = boundary.Length + 4;
                 // The CRLF before the next delimiter belongs to the delimiter, not to the body.
                 var partEnd = Find(content, partBegin, "--" + boundary) - 2;
+                if (partEnd < partBegin)
+                    return result.ToArray();
                 var part = Substring(content, partBegin, partEnd - partBegin);
 
                 var headers = new HttpHeaders();

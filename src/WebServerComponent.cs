@@ -107,7 +107,8 @@ namespace Quatezo.Emulator
             try
             {
                 // Disposing the socket and streams on cancellation unblocks any pending read so
-                // the task can end.
+                // the task can end. However the connection ends, its socket is closed.
+                using (clientSocket)
                 using (cancellationToken.Register(
                     () => clientSocket.Dispose()))
                 {

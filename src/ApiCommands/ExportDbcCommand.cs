@@ -33,6 +33,17 @@ namespace Quatezo.Emulator.ApiCommands
             String id = request.QueryString["id"];
 
             JArray json = _get_dbc(id);
+            if (json == null)
+            {
+                using (HttpServerResponse response = request.CreateResponse())
+                {
+                    response.StatusCode = HttpStatusCode.NotFound;
+                    response.StatusDescription = "Not Found";
+                    response.SendResponse();
+                }
+                return;
+            }
+
             String json_file_name = Path.GetTempFileName();
             String dbc_file_name = Path.GetTempFileName();
             try
@@ -49,7 +60,9 @@ namespace Quatezo.Emulator.ApiCommands
                     }
                 }
 
-                // generate .dbc
+                // generate .dbc; the temp file is removed first, so that only the export's own
+                // output can make it exist
+                File.Delete(dbc_file_name);
                 String result = dbcexport_export(1, json_file_name, dbc_file_name);
                 // Queried right after the export call so the count belongs to that run.
                 int warn_cnt = dbcexport_error_count();

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Net;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -33,7 +34,19 @@ namespace Quatezo.Emulator.ApiCommands
             // An empty requested name falls back to "<id>.sxr".
             string announced_file_name = requested_file_name ?? actual_file_name;
 
-            byte[] response_bytes = Encoding.UTF8.GetBytes(_get_sxr(sie_id).ToString());
+            JArray sxr = _get_sxr(sie_id);
+            if (sxr == null)
+            {
+                using (HttpServerResponse response = request.CreateResponse())
+                {
+                    response.StatusCode = HttpStatusCode.NotFound;
+                    response.StatusDescription = "Not Found";
+                    response.SendResponse();
+                }
+                return;
+            }
+
+            byte[] response_bytes = Encoding.UTF8.GetBytes(sxr.ToString());
             using (HttpServerResponse response = request.CreateResponse())
             {
                 response.StatusCode = HttpStatusCode.OK;
@@ -73,8 +86,8 @@ namespace Quatezo.Emulator.ApiCommands
                 lst.Add((JObject)setup[i]);
             }
 
-            // List.Sort is not stable, so records that compare equal may come out in any order.
-            lst.Sort(_comparer);
+            // A stable sort, so records that compare equal keep their stored order.
+            lst = lst.OrderBy(rec => rec, _comparer).ToList();
             setup = new JArray();
             for (int j = 0; j < lst.Count; ++j)
             {

@@ -43,25 +43,25 @@ namespace Quatezo.Emulator.ApiCommands
                 return new JArray(new JObject(new JProperty("purged", true)));
             }
 
+            // Only these rows are returned: warnings, errors or critical entries from components
+            // other than kern and auth, plus messages starting with test-engine, run-test or
+            // restart-, plus everything from powerd.
+            String filter = "FROM log WHERE time >= @a AND time <= @b AND level LIKE @c " +
+                    "AND ((component NOT LIKE '%%kern' AND component NOT LIKE '%%auth%%' AND (level LIKE 'warn%%' OR level LIKE 'err%%' OR level LIKE 'crit%%')) " +
+                    "OR message LIKE 'test-engine%%' OR message LIKE 'run-test%%' OR message LIKE 'restart-%%' OR component == 'powerd') ";
+
             if (order == "oldest" && String.IsNullOrEmpty(request.QueryString["start_time"]))
             {
                 // default to the oldest log if no start time is given.
                 int row_cnt;
-                int.TryParse(this.LogDatabase.SqlExec("SELECT count(*) AS count FROM log")[0]["count"].Value<string>(), out row_cnt);
-                // Offset counted back from the end of the whole table. For example, with 100 rows,
-                // count 10 and offset 0, the offset becomes 90. The row count ignores the filters
-                // below.
+                int.TryParse(this.LogDatabase.SqlExec("SELECT count(*) AS count " + filter, start_time, end_time, level)[0]["count"].Value<string>(), out row_cnt);
+                // Offset counted back from the end of the rows that the filters keep. For example,
+                // with 100 such rows, count 10 and offset 0, the offset becomes 90.
                 skip = (row_cnt - count - skip);
             }
 
-            // Only these rows are returned: warnings, errors or critical entries from components
-            // other than kern and auth, plus messages starting with test-engine, run-test or
-            // restart-, plus everything from powerd.
             return this.LogDatabase.SqlExec("SELECT time AS date, component AS facility, level AS priority, message AS message " +
-                    "FROM log WHERE time >= @a AND time <= @b AND level LIKE @c " +
-                    "AND ((component NOT LIKE '%%kern' AND component NOT LIKE '%%auth%%' AND (level LIKE 'warn%%' OR level LIKE 'err%%' OR level LIKE 'crit%%')) " +
-                    "OR message LIKE 'test-engine%%' OR message LIKE 'run-test%%' OR message LIKE 'restart-%%' OR component == 'powerd') " +
-                    "ORDER BY rowid " + (order == "newest" ? "DESC" : "ASC") + " LIMIT @d OFFSET @e",
+                    filter + "ORDER BY rowid " + (order == "newest" ? "DESC" : "ASC") + " LIMIT @d OFFSET @e",
                     start_time, end_time, level, count.ToString(), skip.ToString());
         }
     }

@@ -270,13 +270,14 @@ namespace Quatezo.Emulator.ApiCommands
                         {
                            var layerType = match.Groups[1].Value.ToLowerInvariant();
                            var layerIndex = int.Parse(match.Groups[2].Value);
+                           string baseLayerType = layerType;
+                           // Lite layers are stored with the "EL" prefix, and NTB as TCB, as MainForm adds them.
+                           if (Flavor.Type == Flavor.Types.EDAQXRLite)
+                              layerType = "el" + (layerType == "ntb" ? "tcb" : layerType);
                            var existingCount = this.System.Devices.Concat(newDevices).Count(d => d.DeviceType.Equals(layerType, StringComparison.InvariantCultureIgnoreCase));
                            if (existingCount < layerIndex)
                            {
                               string layerDeviceType;
-                              string baseLayerType = layerType;
-                              if (Flavor.Type == Flavor.Types.EDAQXRLite)
-                                 layerType = "el" + layerType;
 
                               switch (layerType)
                               {
@@ -440,7 +441,8 @@ namespace Quatezo.Emulator.ApiCommands
          for (int i = 0; i < setup.Count; i++)
             parts.Add((JObject)setup[i]);
 
-         parts.Sort(_comparer);
+         // A stable sort, so parts that compare equal keep their order in the file.
+         parts = parts.OrderBy(part => part, _comparer).ToList();
 
          setup = new JArray();
          for (int i = 0; i < parts.Count; i++)

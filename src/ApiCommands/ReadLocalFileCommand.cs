@@ -36,6 +36,17 @@ namespace Quatezo.Emulator.ApiCommands
          var match = _boundaryRE.Match(contentType);
          var boundary = match.Groups[1].Value;
          var formData = MultipartDecoder.Decode(data, boundary);
+         if (formData.Length == 0)
+         {
+            // No complete part, such as a truncated upload.
+            using (var response = request.CreateResponse())
+            {
+               response.StatusCode = HttpStatusCode.InternalServerError;
+               response.StatusDescription = "Internal Server Error";
+               response.SendResponse();
+            }
+            return;
+         }
 
          var contentDispositionHeader = formData[0].Item1["Content-Disposition"];
          match = _filenameRE.Match(contentDispositionHeader);

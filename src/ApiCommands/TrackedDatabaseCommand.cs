@@ -76,7 +76,10 @@ namespace Quatezo.Emulator.ApiCommands
                                 "SELECT id, content FROM \"%s\" WHERE db_name = @a AND id != '' AND deleted = ''",
                                 new[] { db_name });
                             found = (rows != null);
-                            if (found && rows.Count > 0)
+                            // A created database holds its own row (id '') even before any document.
+                            if (found && (rows.Count > 0 || Database.SqlExec(tbl_name,
+                                "SELECT id FROM \"%s\" WHERE db_name = @a AND id = '' AND deleted = ''",
+                                new[] { db_name }).Count > 0))
                             {
                                 var r = new JArray();
                                 foreach (var row in rows)
@@ -180,7 +183,7 @@ namespace Quatezo.Emulator.ApiCommands
                                 if (rows.Count > 1)
                                 {
                                     err = "Conflict at " + dname;
-                                    return;
+                                    return false;
                                 }
                                 if (old_value.Type == JTokenType.Null)
                                 {
@@ -193,7 +196,7 @@ namespace Quatezo.Emulator.ApiCommands
                                     else
                                     {
                                         err = string.Format("Conflict at {0}, insert on existing", dname);
-                                        return;
+                                        return false;
                                     }
                                 }
                                 else if(new_value.Type == JTokenType.Null)
@@ -207,7 +210,7 @@ namespace Quatezo.Emulator.ApiCommands
                                     else
                                     {
                                         err = string.Format("Conflict at {0}, delete on nonexisting", dname);
-                                        return;
+                                        return false;
                                     }
                                 }
                                 else
@@ -225,7 +228,7 @@ namespace Quatezo.Emulator.ApiCommands
                                     else
                                     {
                                         err = string.Format("Internal error at {0}, multiple existing", dname);
-                                        return;
+                                        return false;
                                     }
                                     foreach (var prop in (JObject)old_value)
                                     {
@@ -259,6 +262,7 @@ namespace Quatezo.Emulator.ApiCommands
                                     changed = true;
                                 }
                             }
+                            return true;
                         });
                         if (err == null && changed)
                         {
@@ -388,6 +392,7 @@ namespace Quatezo.Emulator.ApiCommands
 
                 JArray _deleted = new JArray();
                 JArray _nondeleted = new JArray();
+                JArray _deleted_events = new JArray();
                 Database.Transaction(() =>
                 {
                     foreach (string name in db_names)
@@ -405,15 +410,20 @@ namespace Quatezo.Emulator.ApiCommands
                                 "DELETE FROM \"%s\" WHERE db_name = @a AND deleted = ''",
                                 new[] { name });
                             _deleted.Add(new JValue(name));
-                            comet_type = "#tracked_db_delete";
-                            comet_data = new JObject{
+                            _deleted_events.Add(new JObject{
                                 { "schema", schema },
                                 { "db", name },
                                 { "deleted", rows },
-                            };
+                            });
                         }
                     }
+                    return true;
                 });
+                // Each deleted database is announced, once the deletes are committed.
+                foreach (var deleted_event in _deleted_events)
+                {
+                    System.RaiseCometEvent("[[\"#tracked_db_delete\", " + deleted_event.ToString(Newtonsoft.Json.Formatting.None) + "]]");
+                }
 
                 response = new JObject{
                     { "requested", db_names },

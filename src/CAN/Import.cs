@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -68,7 +69,12 @@ namespace Quatezo.Emulator.CAN
 
 				return result;
 			}
-			catch
+			catch (Exception e)
+			{
+				logDatabase.Log("syslog.user", "err", "a2limport: {0}", e.Message);
+				system.SysNotify_Error("eDAQ CAN Import Failed", e.Message);
+			}
+			finally
 			{
 				try { File.Delete(unmanaged_a2l_filename); }
 				catch (Exception) { }
@@ -245,20 +251,21 @@ namespace Quatezo.Emulator.CAN
 
 					// A bitpos, bitlength, offset or scale that does not parse becomes 0. The
 					// range and scale checks below then decide whether the line survives.
+					// Decimals use a dot whatever the machine's culture.
 					if (!int.TryParse(data["bitpos"], out int db_bit_start))
 						db_bit_start = 0;
 
 					if (!int.TryParse(data["bitlength"], out int db_bit_length))
 						db_bit_length = 0;
 
-					if (!double.TryParse(data["offset"], out double db_offset))
+					if (!double.TryParse(data["offset"], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out double db_offset))
 						db_offset = 0;
 
-					if (!double.TryParse(data["scale"], out double db_scale))
+					if (!double.TryParse(data["scale"], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out double db_scale))
 						db_scale = 0;
 
-					var has_min = double.TryParse(data["min"], out double db_min);
-					var has_max = double.TryParse(data["max"], out double db_max);
+					var has_min = double.TryParse(data["min"], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out double db_min);
+					var has_max = double.TryParse(data["max"], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out double db_max);
 					var message_value = hex_to_bits(data["value"]);
 					var message_mask = hex_to_bits(data["mask"]);
 
@@ -389,7 +396,8 @@ namespace Quatezo.Emulator.CAN
 
 					if (is_signed) te--;
 
-					decimal mt = (decimal)((int)(uint)((1L << te) - 1)) * (decimal)db_scale + (decimal)db_offset;
+					// The largest raw value: all te bits set (a shift by 64 would wrap to zero).
+					decimal mt = (decimal)(te == 64 ? ulong.MaxValue : (1UL << te) - 1) * (decimal)db_scale + (decimal)db_offset;
 					// The emitted start bit is relative to the payload, because the identifier
 					// bits are subtracted.
 					var sxr_signal = new JObject

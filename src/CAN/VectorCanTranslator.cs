@@ -2,6 +2,7 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -840,9 +841,9 @@ namespace Quatezo.Emulator.CAN
 
                     // Raw all-ones value for the signal's magnitude bits: a signed field drops its
                     // sign bit, so a signed 8-bit signal gives 0x7F and an unsigned one gives
-                    // 0xFF. The shift is on a long, so at a bit length of 64 the shift count wraps
-                    // to zero and the mask comes out as zero.
-                    ulong mask = (ulong)((1L << (signal.bit_length - (signal.is_signed ? 1 : 0))) - 1);
+                    // 0xFF. A shift by 64 would wrap to zero, so 64 magnitude bits are all ones.
+                    int magnitude_bits = signal.bit_length - (signal.is_signed ? 1 : 0);
+                    ulong mask = magnitude_bits == 64 ? ulong.MaxValue : (ulong)((1L << magnitude_bits) - 1);
                     string invalid_value_string = signal_attribute(signal, "BELROFEN_SIGNAL_INVALID_DATA_VALUE");
                     if (invalid_value_string != null && invalid_value_string != "")
                     {
@@ -1001,12 +1002,12 @@ namespace Quatezo.Emulator.CAN
             return result;
         }
         /// <summary>
-        /// Text that does not parse gives 0.0. Parsing uses the current culture, so a comma decimal
-        /// separator can change the result.
+        /// Text that does not parse gives 0.0. DBC numbers use a dot whatever the machine's
+        /// culture.
         /// </summary>
         static private double ToDouble(string str)
         {
-            double.TryParse(str, out double result);
+            double.TryParse(str, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out double result);
             return result;
         }
 
@@ -1087,8 +1088,7 @@ namespace Quatezo.Emulator.CAN
 
         /// <summary>
         /// Gives the raw integer range of the field: a signed 8-bit field gives [-128, 127] and an
-        /// unsigned 12-bit field gives [0, 4095]. At 64 bits the shift wraps to zero, so the range
-        /// is not meaningful there.
+        /// unsigned 12-bit field gives [0, 4095].
         /// </summary>
         private static Tuple<decimal, decimal> RawLimits(Signal signal)
         {
@@ -1102,7 +1102,8 @@ namespace Quatezo.Emulator.CAN
             else
             {
                 min = 0;
-                max = (1L << signal.bit_length) - 1;
+                // A shift by 64 would wrap to zero.
+                max = signal.bit_length == 64 ? ulong.MaxValue : (ulong)((1L << signal.bit_length) - 1);
             }
 
             return new Tuple<decimal, decimal>(min, max);

@@ -198,7 +198,6 @@ static char *export_records(int std_name, const char *in_name, const char *out_n
 
     if (!in) {
         text_add(&res, "cannot open %s: %s", in_name, strerror(errno));
-        remove(out_name);
         last_error_count = 0;
         return text_take(&res);
     }
@@ -241,7 +240,8 @@ static char *export_records(int std_name, const char *in_name, const char *out_n
     if (out && fclose(out) != 0)
         failed = 1;
     if (failed) {
-        remove(out_name);
+        if (n)
+            remove(out_name);   /* what was written is no whole DBC file */
         if (n == 0)
             text_add(&res, "nothing to export: no usable signal record in %s", in_name);
         else

@@ -37,6 +37,30 @@ namespace Quatezo.Emulator.Tests
 
             Assert.Equal(HttpStatusCode.NotFound, _emulator.Send(HttpMethod.Get, "/missing.html").StatusCode);
             Assert.Contains("<h1>" + Flavor.PrettyName + "</h1>", _emulator.GetString("/", https: true));
+
+            // A path that leads out of the web root, by ".." or as a rooted path, finds nothing.
+            var beside = Path.Combine(Path.GetDirectoryName(typeof(MainForm).Assembly.Location), Flavor.HelpFileName);
+            foreach (var path in new[] { "/../../" + Flavor.HelpFileName, "/" + beside })
+            {
+                using (var raw = _emulator.OpenEvents(path))
+                    Assert.Equal("HTTP/1.1 404 Not Found", raw.Next("HTTP/1.1"));
+            }
+        }
+
+        [Fact]
+        public void AConnectionClosedBeforeItsTlsHandshakeIsClosedByTheServer()
+        {
+            var port = (ushort)_emulator.Settings["https"];
+            int clientPort;
+            using (var client = new TcpClient())
+            {
+                client.Connect(IPAddress.Loopback, port);
+                clientPort = ((IPEndPoint)client.Client.LocalEndPoint).Port;
+            }
+
+            // The server's end must not stay half closed (state 08, CLOSE_WAIT).
+            var serverEnd = $"0100007F:{port:X4} 0100007F:{clientPort:X4} 08 ";
+            Emulator.WaitFor(() => !File.ReadAllText("/proc/net/tcp").Contains(serverEnd), "the server kept the socket open");
         }
 
         [Fact]
@@ -119,6 +143,11 @@ namespace Quatezo.Emulator.Tests
             Assert.Equal("line 1\r\nline 2\r\n", _emulator.GetString("/api/system/download_local_file?downloadFileName=form.txt"));
 
             Assert.Equal(HttpStatusCode.InternalServerError, _emulator.Send(HttpMethod.Get, "/api/system/download_local_file?downloadFileName=none.bin").StatusCode);
+
+            // A form cut off before its closing delimiter holds no file.
+            var truncated = new ByteArrayContent(Encoding.ASCII.GetBytes("--XrBoundary\r\nContent-Disposition: form-data; name=\"file\"; filename=\"cut.txt\"\r\n\r\nhalf"));
+            truncated.Headers.TryAddWithoutValidation("Content-Type", "multipart/form-data; boundary=XrBoundary");
+            Assert.Equal(HttpStatusCode.InternalServerError, _emulator.Send(HttpMethod.Post, "/api/system/read_local_file", truncated).StatusCode);
         }
 
         [Fact]

@@ -25,9 +25,11 @@ namespace Quatezo.Emulator.Tests
         public void TxtImportLogsItsRejectedLinesWhichTheLogListsFiltersPagesExportsAndPurges()
         {
             _emulator.Json(HttpMethod.Delete, "/api/system/log");
+            var header = "id\tmask\tvalue\tdescription\tbitpos\tbitlength\tunits\toffset\tscale\tmin\tmax\tdataformat\n";
+            // A clean import logs at info level, which the list leaves out.
+            _emulator.Import("type=txt&origin=database", "clean.txt", header + "rpm\t0x7FF\t0x123\tEngine speed\t16\t16\trpm\t0\t1\t0\t8000\tUMSB\n");
 
-            var import = _emulator.Import("type=txt&origin=database", "can.txt",
-                "id\tmask\tvalue\tdescription\tbitpos\tbitlength\tunits\toffset\tscale\tmin\tmax\tdataformat\n" +
+            var import = _emulator.Import("type=txt&origin=database", "can.txt", header +
                 "bad\tzz\t0x1\tbad mask\t0\t8\tx\t0\t1\t0\t1\tUMSB\n" +
                 "rpm\t0x7FF\t0x123\tEngine speed\t16\t16\trpm\t0\t1\t0\t8000\tUMSB\n" +
                 "flat\t0x7FF\t0x123\tno scale\t16\t16\tx\t0\t0\t0\t1\tUMSB\n");
@@ -38,7 +40,7 @@ namespace Quatezo.Emulator.Tests
             var imported = "eDAQ CAN file \"can\" imported with warnings.  Refer to the system log for details.";
             Assert.Equal(new[] { imported, "Line 4 rejected", "Line 2 rejected" }, Messages("count=10"));
             Assert.Equal(new[] { "Line 4 rejected" }, Messages("count=1&offset=1"));
-            // "oldest" without a start time pages back from the end of the whole log.
+            // "oldest" without a start time pages back from the end of the rows listed.
             Assert.Equal(new[] { "Line 4 rejected", imported }, Messages("order=oldest&count=2"));
             Assert.Empty(Messages("level=err%25"));
 

@@ -26,6 +26,7 @@ namespace Quatezo.Emulator.Tests
                 events.Next("#device_add");
                 Assert.True((bool)Call(HttpMethod.Put, "prefs", "{\"title\":\"Preferences\"}")["ok"]);
                 Assert.Contains("\"db\":\"prefs\"", events.Next("#tracked_db_create"));
+                Assert.Empty(Call(HttpMethod.Get, "prefs/_all_docs"));
 
                 Call(HttpMethod.Put, "prefs/units", "{\"speed\":\"km/h\"}");
                 Assert.Contains("\"new\":{\"units\":{\"speed\":\"km/h\"}}", events.Next("#tracked_db_delta"));
@@ -43,8 +44,10 @@ namespace Quatezo.Emulator.Tests
                 Assert.True((bool)Call(HttpMethod.Delete, "prefs/theme")["ok"]);
                 Assert.Equal("No such document", (string)Call(HttpMethod.Get, "prefs/theme")["error"]);
 
-                Assert.Equal(new[] { "prefs" }, Call(HttpMethod.Delete, "prefs")["deleted"].Values<string>());
+                Call(HttpMethod.Put, "themes", "{}");
+                Assert.Equal(new[] { "prefs", "themes" }, Call(HttpMethod.Delete, "", "[\"prefs\",\"themes\"]")["deleted"].Values<string>());
                 Assert.Contains("\"db\":\"prefs\"", events.Next("#tracked_db_delete"));
+                Assert.Contains("\"db\":\"themes\"", events.Next("#tracked_db_delete"));
                 Assert.Equal("No such database", (string)Call(HttpMethod.Get, "prefs/_all_docs")["error"]);
             }
         }
@@ -59,6 +62,9 @@ namespace Quatezo.Emulator.Tests
             Assert.Equal("Conflict at gone, delete on nonexisting",
                 (string)Call(HttpMethod.Post, "conflicts/_delta", "{\"old\":{\"gone\":{\"v\":1}},\"new\":{\"gone\":null}}")["error"]);
             Assert.False((bool)Call(HttpMethod.Post, "conflicts/_delta", "{\"old\":{\"kept\":{\"v\":1}},\"new\":{\"kept\":{\"v\":3},\"other\":null}}")["ok"]);
+            // A conflict after a change that went through takes that change back.
+            Assert.False((bool)Call(HttpMethod.Post, "conflicts/_delta", "{\"old\":{\"added\":null,\"kept\":null},\"new\":{\"added\":{\"v\":1},\"kept\":{\"v\":2}}}")["ok"]);
+            Assert.Equal("No such document", (string)Call(HttpMethod.Get, "conflicts/added")["error"]);
 
             Assert.Equal(1, (int)Call(HttpMethod.Get, "conflicts/kept")["v"]);
         }
