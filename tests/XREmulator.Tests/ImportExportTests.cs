@@ -140,10 +140,10 @@ namespace Quatezo.Emulator.Tests
                 "/begin MEASUREMENT Broken \"No limits\"\n UWORD CM_X\n/end MEASUREMENT\n" +
                 "/end MODULE\n/end PROJECT\n";
 
-            var tempFiles = Directory.GetFiles(Path.GetTempPath(), "*.tmp");
+            var tempFiles = Directory.GetFiles(Path.GetTempPath(), "tmp*.tmp");
             var signal = Docs(_emulator.Import("type=a2l&origin=database", "ecu.a2l", a2l)).Single(d => d["name"] != null);
             // The importer's two temp files are gone.
-            Assert.Empty(Directory.GetFiles(Path.GetTempPath(), "*.tmp").Except(tempFiles));
+            Assert.Empty(Directory.GetFiles(Path.GetTempPath(), "tmp*.tmp").Except(tempFiles));
 
             Assert.Equal("EngineSpeed", (string)signal["name"]);
             Assert.Equal("Engine speed", (string)signal["description"]);
